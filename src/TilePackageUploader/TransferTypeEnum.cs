@@ -1,0 +1,11 @@
+namespace TilePackageUploader
+{
+    /// <summary>
+    /// Direction of a blob transfer.
+    /// </summary>
+    public enum TransferTypeEnum
+    {
+        Download,
+        Upload
+    }
+}
