@@ -12,8 +12,8 @@ namespace TilePackageUploader
     using System.Windows;
     using System.Windows.Threading;
     using Common.Logging;
-    using SE.Geospatial.Desktop.Auth;
-    using SE.Geospatial.Desktop.Auth.ViewModels;
+    using MELSALIO.Geospatial.Desktop.Auth;
+    using MELSALIO.Geospatial.Desktop.Auth.ViewModels;
     using MELSALIO.Orbit.Desktop.Common.ViewModels;
     using ViewModels;
     using Views;
@@ -23,7 +23,7 @@ namespace TilePackageUploader
     public class Bootstrapper : BootstrapperBase
     {
         #region Fields
-        private static readonly ILog Log = LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
+        private static readonly Common.Logging.ILog Log = Common.Logging.LogManager.GetLogger(MethodInfo.GetCurrentMethod().DeclaringType);
         private AuthManager _authManager;
         private CompositionContainer _container;
         private AuthenticationSettingsStorage _settingsStorage;

@@ -1,0 +1,9 @@
+namespace MELSALIO.Orbit.TaskServices
+{
+	/// <summary>
+	/// A tile package known to the task service.
+	/// </summary>
+	public class TilePackageResource
+	{
+	}
+}
