@@ -185,10 +185,18 @@ namespace TilePackageUploader
 
             AsyncOperation async = (AsyncOperation)ar.AsyncState;
 
-            bool cancelled;
+            bool cancelled = false;
+            Exception error = null;
             // EndInvoke returns the worker's cancelled flag. It also rethrows any exception that
-            // was raised on the worker's own thread.
-            worker.EndInvoke(out cancelled, ar);
+            // was raised on the worker's own thread; that exception is passed on as the error.
+            try
+            {
+                worker.EndInvoke(out cancelled, ar);
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
 
             // The busy state is cleared before completion is posted, so a TransferCompleted
             // handler can start another upload without hitting the busy check.
@@ -198,7 +206,7 @@ namespace TilePackageUploader
                 TaskContext = null;
             }
 
-            AsyncCompletedEventArgs completedArgs = new AsyncCompletedEventArgs(null, cancelled, null);
+            AsyncCompletedEventArgs completedArgs = new AsyncCompletedEventArgs(error, cancelled, null);
             async.PostOperationCompleted(e => OnTaskCompleted((AsyncCompletedEventArgs)e), completedArgs);
         }
 
@@ -363,6 +371,8 @@ namespace TilePackageUploader
             };
 
             int exceptionCount = 0;
+            // Set by a worker thread that gives up; thrown once all threads have ended.
+            Exception uploadError = null;
             List<Thread> threadList = new List<Thread>();
 
             for (int workerThreadCtr = 0; workerThreadCtr < maxWorkerThreads; workerThreadCtr++)
@@ -430,20 +440,26 @@ namespace TilePackageUploader
 									asyncOp.Post(e => OnTaskProgressChanged((BlobTransferProgressChangedEventArgs)e), eArgs);
 								}
 							}
-							catch (StorageException ex)
+							catch (StorageException ex) when (ex.RequestInformation.HttpStatusCode == 403 || ex.RequestInformation.HttpStatusCode == 401)
                             {
-                                if(ex.RequestInformation.HttpStatusCode == 403 || ex.RequestInformation.HttpStatusCode == 401)
+                                //401 or 403 unauthorized and forbidden happen when the token has expired we need to retry and get a new one
+                                lock (fileQueue)
                                 {
-                                    //401 or 403 unauthorized and forbidden happen when the token has expired we need to retry and get a new one
-                                    lock (fileQueue)
-                                    {
-                                        //requeue the chunk we were trying to upload                                        
-                                        fileQueue.Enqueue(nextChunk);
-                                    }
-                                    // .Result blocks this worker thread until a new token arrives.
-                                    // Other threads read m_Blob again for each block, so they move
-                                    // to the new reference on their next PutBlock.
+                                    //requeue the chunk we were trying to upload                                        
+                                    fileQueue.Enqueue(nextChunk);
+                                }
+                                // .Result blocks this worker thread until a new token arrives.
+                                // Other threads read m_Blob again for each block, so they move
+                                // to the new reference on their next PutBlock. When no new token
+                                // can be had, the upload fails with that error.
+                                try
+                                {
                                     m_Blob = GetBlobReference(GetBlobAccessTokenResource().Result);
+                                }
+                                catch (Exception tokenError)
+                                {
+                                    uploadError = tokenError;
+                                    return;
                                 }
                             }
                             catch (Exception e)
@@ -457,15 +473,15 @@ namespace TilePackageUploader
 									fileQueue.Enqueue(nextChunk);
                                 }
 
-                                exceptionCount++;
-                                //if the exceptionCount is equal to 100 then we throw an exception
-                                if (exceptionCount == 100)
+                                //if the exceptionCount reaches 100 then the upload fails with an exception
+                                if (Interlocked.Increment(ref exceptionCount) == 100)
                                 {
-                                    throw new Exception("Received 100 exceptions while uploading. Cancelling upload.   " + e.ToString());
+                                    uploadError = new Exception("Received 100 exceptions while uploading. Cancelling upload.   " + e.ToString());
+                                    return;
                                 }
                                 else if(exceptionCount>=100)
                                 {
-                                    //if we have received over 100 exceptions, we have already canceled the upload so we need to exit this thread
+                                    //if we have received over 100 exceptions, the upload has already failed so we need to exit this thread
                                     return;
                                 }
                             }
@@ -480,6 +496,11 @@ namespace TilePackageUploader
             foreach (Thread thread in threadList)
             {
                 thread.Join();
+            }
+
+            if (uploadError != null)
+            {
+                throw uploadError;
             }
 
             // When cancelled, blocks that were already sent stay uncommitted.

@@ -112,7 +112,17 @@ namespace TilePackageUploader.Views
 					uploader.TransferProgressChanged += this.uploader_TransferProgressChanged;
 					uploader.TransferCompleted += this.uploader_TransferCompleted;
 
-					uploader.UploadBlobAsync(blob, UploadFileName.Text);
+					// It throws here, before any work starts, when the file cannot be opened or
+					// the storage cannot be reached.
+					try
+					{
+						uploader.UploadBlobAsync(blob, UploadFileName.Text);
+					}
+					catch (Exception)
+					{
+						this.PercentCompleted.Text = "Error, Try Again";
+						UploadButton.Content = "Upload";
+					}
 				}
 			}
 			else
@@ -123,13 +133,19 @@ namespace TilePackageUploader.Views
 
 		/// <summary>
 		/// A completed transfer is only kept if the package registers; otherwise the blob is
-		/// deleted so storage does not hold unregistered packages.
+		/// deleted so storage does not hold unregistered packages. A failed transfer is not
+		/// registered.
 		/// </summary>
 		private async void uploader_TransferCompleted(object sender, AsyncCompletedEventArgs e)
 		{
 			if (e.Cancelled)
 			{
 				this.PercentCompleted.Text = "Cancelled";
+				this.UploadButton.Content = "Upload";
+			}
+			else if (e.Error != null)
+			{
+				this.PercentCompleted.Text = "Error, Try Again";
 				this.UploadButton.Content = "Upload";
 			}
 			else
@@ -163,8 +179,8 @@ namespace TilePackageUploader.Views
 		}
 
 		/// <summary>
-		/// Returns false when no token can be obtained or the task service answers with a
-		/// non-success status.
+		/// Returns false when no token can be obtained, the task service cannot be reached or it
+		/// answers with a non-success status.
 		/// </summary>
 		private async Task<bool> PostTilePackageMetadataToOrbit()
 		{
@@ -184,9 +200,18 @@ namespace TilePackageUploader.Views
 				ActivatedOn = DateTime.UtcNow
 			};
 
-			var response = await CreateHttpClient().PostAsync<TilePackageResource>("api/OrbitTilePackages", tileResource, GetMediaTypeFormatter());
-
-			return response.IsSuccessStatusCode;
+			try
+			{
+				using (var client = CreateHttpClient())
+				using (var response = await client.PostAsync<TilePackageResource>("api/OrbitTilePackages", tileResource, GetMediaTypeFormatter()))
+				{
+					return response.IsSuccessStatusCode;
+				}
+			}
+			catch (Exception)
+			{
+				return false;
+			}
 		}
 
 		/// <summary>
