@@ -18,7 +18,6 @@ namespace TilePackageUploader
     using ViewModels;
     using Views;
     using System.Net.Http;
-    using System.Linq;
 
     public class Bootstrapper : BootstrapperBase
     {
@@ -41,7 +40,7 @@ namespace TilePackageUploader
                 // the name to place its cache files.
                 BlobCache.ApplicationName = "SE.TilePackageUploader";
                 _settingsStorage = new AuthenticationSettingsStorage(BlobCache.Secure);
-                _authManager = new AuthManager((IAuthenticationSettingsStorage)_settingsStorage);
+                _authManager = new AuthManager(_settingsStorage);
                 _authManager.MainAppName = "TaskServices";
 
                 Log.Debug("Creating sso authenticator");
