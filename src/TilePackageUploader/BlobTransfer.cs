@@ -102,8 +102,7 @@ namespace TilePackageUploader
             HttpResponseMessage response = await MainWindowView.CreateHttpClient().GetAsync("api/BlobAccessToken?type=TilePackage&id=" + _packageGuid.ToString());
             if (response.IsSuccessStatusCode)
             {
-                BlobAccessTokenResource tokenResource = await response.Content.ReadAsAsync<BlobAccessTokenResource>(new[] { MainWindowView.GetMediaTypeFormatter() });                
-                return tokenResource;
+                return await response.Content.ReadAsAsync<BlobAccessTokenResource>(new[] { MainWindowView.GetMediaTypeFormatter() });
             }
             else if(response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.Unauthorized)
             {
@@ -332,35 +331,35 @@ namespace TilePackageUploader
             // Get the file basic info
             FileInfo file = new FileInfo(m_FileName);
 
-            // blockSize holds the bytes still to be queued and counts down to zero. A zero-length
-            // file queues no blocks and commits an empty block list.
-            long blockSize = file.Length;
-            int maxBlockSize = GetBlockSize(blockSize);
+            // bytesToQueue counts down to zero. A zero-length file queues no blocks and commits an
+            // empty block list.
+            long bytesToQueue = file.Length;
+            int maxBlockSize = GetBlockSize(bytesToQueue);
 
             // Track progress  
             long bytesUploaded = 0;
 
-            int blockinnerSize = 0;
+            int currentBlockSize = 0;
             Queue<KeyValuePair<int, int>> fileQueue = new Queue<KeyValuePair<int, int>>();
             List<string> blockIdList = new List<string>();
 
             int keyCounter = 0;
             // Enqueue all blocks (with their start positions)
-            while (blockSize > 0)
+            while (bytesToQueue > 0)
             {
-                blockinnerSize = (int)Math.Min(maxBlockSize, blockSize);
+                currentBlockSize = (int)Math.Min(maxBlockSize, bytesToQueue);
                 // The seven-digit zero padding keeps every block ID the same length, which the
                 // storage service requires within one blob. The upload thread rebuilds the ID from
                 // the index, so this format and the one there must stay identical.
                 string blockId = Convert.ToBase64String(Encoding.ASCII.GetBytes(String.Format("BlockId{0}", (keyCounter.ToString("0000000")))));
-                KeyValuePair<int, int> newEntry = new KeyValuePair<int, int>(keyCounter++, blockinnerSize);
+                KeyValuePair<int, int> newEntry = new KeyValuePair<int, int>(keyCounter++, currentBlockSize);
                 //block index is the key and the block size is the value
                 fileQueue.Enqueue(newEntry);
 
                 // Track block Ids so we can do PutBlockList operation
                 // to finalize the blob.
                 blockIdList.Add(blockId);
-                blockSize -= blockinnerSize;
+                bytesToQueue -= currentBlockSize;
             }
 
             // Request retry policy - exponential backoff
@@ -416,15 +415,15 @@ namespace TilePackageUploader
                                 // Blocks are read from index × maxBlockSize. That works only
                                 // because every block except the last is exactly maxBlockSize
                                 // bytes. Example: block 3 with 204,800-byte blocks starts at byte
-                                // 614,400. Both operands are cast to Int64 so that offsets past 2
-                                // GB do not overflow int.
-                                fs.Seek((Int64)nextChunk.Key * (Int64)maxBlockSize, SeekOrigin.Begin);
+                                // 614,400. The index is cast to Int64 so that offsets past 2 GB do
+                                // not overflow int.
+                                fs.Seek((Int64)nextChunk.Key * maxBlockSize, SeekOrigin.Begin);
                                 reader.Read(chunk, 0, nextChunk.Value);
 
                                 using (MemoryStream ms = new MemoryStream(chunk, 0, nextChunk.Value))
                                 {
                                     string blockId = Convert.ToBase64String(Encoding.ASCII.GetBytes(String.Format("BlockId{0}", (nextChunk.Key.ToString("0000000")))));
-                                    string hash = GetMD5HashFromStream(chunk);
+                                    string hash = GetMD5Hash(chunk);
                                     m_Blob.PutBlock(blockId, ms, hash, null, options);
                                 }                                
                                 
@@ -435,7 +434,7 @@ namespace TilePackageUploader
 								{
 									bytesUploaded += nextChunk.Value;
 
-									var progress = (int)(((double)bytesUploaded / (double)file.Length) * 100.0);
+									var progress = (int)(((double)bytesUploaded / file.Length) * 100.0);
 									eArgs = new BlobTransferProgressChangedEventArgs(bytesUploaded, file.Length, progress, CalculateSpeed(bytesUploaded), null);
 									asyncOp.Post(e => OnTaskProgressChanged((BlobTransferProgressChangedEventArgs)e), eArgs);
 								}
@@ -512,14 +511,12 @@ namespace TilePackageUploader
             }
         }
 
-        private string GetMD5HashFromStream(byte[] data)
+        private string GetMD5Hash(byte[] data)
 		{
 			MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 
 			byte[] hash = md5.ComputeHash(data);
-			string returnHash = Convert.ToBase64String(hash, 0, 16);
-
-			return returnHash;
+			return Convert.ToBase64String(hash, 0, 16);
 		}
 	}
 }
