@@ -65,8 +65,7 @@ namespace TilePackageUploader.Views
 
 			if (result == true)
 			{
-				var strFilepath = openFileDialog.FileName;
-				UploadFileName.Text = strFilepath;
+				UploadFileName.Text = openFileDialog.FileName;
 			}
 
 		}
@@ -243,7 +242,7 @@ namespace TilePackageUploader.Views
 				BlobTransfer.BlobTransferProgressChangedEventArgs e)
 		{
 			this.PercentCompleted.Text = e.ProgressPercentage.ToString("0.#") + "%";
-			this.progressBar1.Value = (double)e.ProgressPercentage;
+			this.progressBar1.Value = e.ProgressPercentage;
 			this.TimeRemaining.Text = e.TimeRemaining.ToString();
 			// Speed is converted from bytes per second, so 2048 becomes "2.00KB/s".
 			this.Speed.Text = (e.Speed / 1024.0).ToString("0.00") + "KB/s";
@@ -271,7 +270,7 @@ namespace TilePackageUploader.Views
 		/// </summary>
 		public static HttpClient CreateHttpClient()
 		{
-			var client = new HttpClient
+			return new HttpClient
 			{
 				BaseAddress =
 						_user.TenantInfo.Services.First(s => s.Name == "TaskServices").Url,
@@ -281,8 +280,6 @@ namespace TilePackageUploader.Views
 							Accept = {OrbitMediaTypeHeader}
 						}
 			};
-
-			return client;
 		}
 
 		public static JsonMediaTypeFormatter GetMediaTypeFormatter()
